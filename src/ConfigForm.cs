@@ -210,7 +210,7 @@ namespace RenlaVel.Launcher
             };
         }
 
-        private static Button MakeDialogButton(string text, int x, int y, bool primary)
+        internal static Button MakeDialogButton(string text, int x, int y, bool primary)
         {
             Button button = new Button
             {
