@@ -37,7 +37,7 @@ static class Helpers
         }
     }
 
-    /// <summary>Acts on the next form but except to show, from within its modal loop.</summary>
+    /// <summary>Acts on the next form other than except to show, from within its modal loop.</summary>
     public static void WhenDialogOpens(Form except, Action<Form> act)
     {
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
