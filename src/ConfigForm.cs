@@ -47,8 +47,7 @@ namespace RenlaVel.Launcher
             ForeColor = Color.FromArgb(235, 237, 242);
             Font = new Font("Segoe UI", 10F);
 
-            Label heading = MakeLabel("CONFIGURAÇÕES DO JOGO", 25, 20, 330, 34, 18, true, Color.FromArgb(240, 195, 72));
-            Controls.Add(heading);
+            Controls.Add(MakeLabel("CONFIGURAÇÕES DO JOGO", 25, 20, 330, 34, 18, true, Color.FromArgb(240, 195, 72)));
 
             Controls.Add(MakeLabel("Resolução", 25, 82, 180, 24, 10, true, ForeColor));
             resolution = new ComboBox
@@ -93,8 +92,7 @@ namespace RenlaVel.Launcher
             };
             Controls.Add(username);
 
-            Label note = MakeLabel("Observacao: o modo tela cheia antigo pode nao funcionar no Windows 10/11.", 25, 405, 520, 30, 9, false, Color.FromArgb(185, 192, 203));
-            Controls.Add(note);
+            Controls.Add(MakeLabel("Observacao: o modo tela cheia antigo pode nao funcionar no Windows 10/11.", 25, 405, 520, 30, 9, false, Color.FromArgb(185, 192, 203)));
 
             Button cancel = MakeDialogButton("CANCELAR", 315, 450, false);
             cancel.DialogResult = DialogResult.Cancel;
